@@ -1,0 +1,63 @@
+using System.Text.Json;
+
+namespace ObteVio;
+
+/// <summary>User settings, kept as JSON in the launcher's data folder.</summary>
+internal sealed class Settings
+{
+    public static string DataDir =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObteVio");
+    public static string DefaultInstallDir =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalvotia");
+    static string FilePath => Path.Combine(DataDir, "settings.json");
+
+    public string InstallDir { get; set; } = DefaultInstallDir;
+    public bool CloseOnLaunch { get; set; } = true;
+    public int Connections { get; set; } = 4;
+
+    public static Settings Load()
+    {
+        // A missing or unreadable file gives the defaults.
+        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new(); }
+        catch { return new(); }
+    }
+
+    public void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(DataDir);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
+        }
+        catch (Exception e) { Log.Write("settings save failed: " + e.Message); }
+    }
+}
+
+/// <summary>Appends to a log file in the data folder, and to the console in headless mode.</summary>
+internal static class Log
+{
+    public static bool ToConsole;
+    static readonly object Gate = new();
+
+    public static void Write(string line)
+    {
+        lock (Gate)
+        {
+            if (ToConsole) Console.WriteLine(line);
+            try
+            {
+                Directory.CreateDirectory(Settings.DataDir);
+                File.AppendAllText(Path.Combine(Settings.DataDir, "launcher.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {line}{Environment.NewLine}");
+            }
+            catch { }
+        }
+    }
+}
+
+/// <summary>The one HttpClient that manifests, side data and downloads share.</summary>
+internal static class Http
+{
+    public static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    public static Task<string> GetText(string url, CancellationToken ct = default) => Client.GetStringAsync(url, ct);
+}
