@@ -5,10 +5,10 @@ namespace ObteVio;
 /// <summary>User settings, kept as JSON in the launcher's data folder.</summary>
 internal sealed class Settings
 {
-    public static string DataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObteVio");
-    public static string DefaultInstallDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalvotia");
+    // Create: a missing folder would otherwise give an empty, relative path.
+    static string LocalData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+    public static string DataDir => Path.Combine(LocalData, "ObteVio");
+    public static string DefaultInstallDir => Path.Combine(LocalData, "Zalvotia");
     static string FilePath => Path.Combine(DataDir, "settings.json");
 
     public string InstallDir { get; set; } = DefaultInstallDir;
