@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace ObteVio;
@@ -29,23 +28,9 @@ internal static class SelfUpdate
     {
         string exe = Environment.ProcessPath ?? throw new InvalidOperationException("no process path");
         string tmp = exe + ".new";
-        using (var resp = await Http.Client.GetAsync(new Uri(new Uri(baseUrl), lm.Url), HttpCompletionOption.ResponseHeadersRead))
-        {
-            resp.EnsureSuccessStatusCode();
-            await using var src = await resp.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(tmp);
-            var buf = new byte[1 << 16];
-            long done = 0;
-            int n;
-            while ((n = await src.ReadAsync(buf)) > 0)
-            {
-                await dst.WriteAsync(buf.AsMemory(0, n));
-                done += n;
-                progress?.Invoke(lm.Size > 0 ? Math.Min(1, (double)done / lm.Size) : 0);
-            }
-        }
-        string hash;
-        using (var s = File.OpenRead(tmp)) hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(s));
+        long done = 0;
+        string hash = await Http.Download(new Uri(new Uri(baseUrl), lm.Url).AbsoluteUri, tmp,
+            n => progress?.Invoke(lm.Size > 0 ? Math.Min(1, (double)(done += n) / lm.Size) : 0));
         if (new FileInfo(tmp).Length != lm.Size || !hash.Equals(lm.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(tmp);

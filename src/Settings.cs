@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace ObteVio;
@@ -57,7 +58,27 @@ internal static class Log
 /// <summary>The one HttpClient that manifests, side data and downloads share.</summary>
 internal static class Http
 {
-    public static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
+    static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public static Task<string> GetText(string url, CancellationToken ct = default) => Client.GetStringAsync(url, ct);
+
+    /// <summary>Streams <paramref name="url"/> into <paramref name="path"/>, telling
+    /// <paramref name="onBytes"/> of each chunk; returns the lowercase hex SHA-256 of the bytes.</summary>
+    public static async Task<string> Download(string url, string path, Action<int> onBytes, CancellationToken ct = default)
+    {
+        using var resp = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        resp.EnsureSuccessStatusCode();
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        await using var src = await resp.Content.ReadAsStreamAsync(ct);
+        await using var dst = File.Create(path);
+        var buf = new byte[1 << 16];
+        int n;
+        while ((n = await src.ReadAsync(buf, ct)) > 0)
+        {
+            await dst.WriteAsync(buf.AsMemory(0, n), ct);
+            sha.AppendData(buf, 0, n);
+            onBytes(n);
+        }
+        return Convert.ToHexStringLower(sha.GetHashAndReset());
+    }
 }

@@ -140,29 +140,11 @@ internal sealed class Updater
             var first = g.First();
             string target = Path.Combine(_dir, first.Path), part = target + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            using (var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+            string hash = await Http.Download(_base + "files/" + g.Key, part, n => { Interlocked.Add(ref done, n); Report(); }, token);
+            if (new FileInfo(part).Length != first.Size || hash != g.Key)
             {
-                using (var resp = await Http.Client.GetAsync(_base + "files/" + g.Key, HttpCompletionOption.ResponseHeadersRead, token))
-                {
-                    resp.EnsureSuccessStatusCode();
-                    await using var src = await resp.Content.ReadAsStreamAsync(token);
-                    await using var dst = File.Create(part);
-                    var buf = new byte[1 << 16];
-                    int n;
-                    while ((n = await src.ReadAsync(buf, token)) > 0)
-                    {
-                        await dst.WriteAsync(buf.AsMemory(0, n), token);
-                        sha.AppendData(buf, 0, n);
-                        Interlocked.Add(ref done, n);
-                        Report();
-                    }
-                }
-                long size = new FileInfo(part).Length;
-                if (size != first.Size || Convert.ToHexStringLower(sha.GetHashAndReset()) != g.Key)
-                {
-                    File.Delete(part);
-                    throw new InvalidDataException($"{first.Path}: downloaded data does not match the manifest");
-                }
+                File.Delete(part);
+                throw new InvalidDataException($"{first.Path}: downloaded data does not match the manifest");
             }
             foreach (var f in g.Skip(1))
             {
