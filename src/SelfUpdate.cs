@@ -29,13 +29,8 @@ internal static class SelfUpdate
         string exe = Environment.ProcessPath ?? throw new InvalidOperationException("no process path");
         string tmp = exe + ".new";
         long done = 0;
-        string hash = await Http.Download(new Uri(new Uri(baseUrl), lm.Url).AbsoluteUri, tmp,
+        await Http.Download(new Uri(new Uri(baseUrl), lm.Url).AbsoluteUri, tmp, lm.Size, lm.Sha256,
             n => progress?.Invoke(lm.Size > 0 ? Math.Min(1, (double)(done += n) / lm.Size) : 0));
-        if (new FileInfo(tmp).Length != lm.Size || !hash.Equals(lm.Sha256, StringComparison.OrdinalIgnoreCase))
-        {
-            File.Delete(tmp);
-            throw new InvalidDataException("downloaded launcher does not match launcher.json");
-        }
         MakeExecutable(tmp);
         File.Move(exe, OldPath, true);
         File.Move(tmp, exe);

@@ -63,22 +63,31 @@ internal static class Http
     public static Task<string> GetText(string url, CancellationToken ct = default) => Client.GetStringAsync(url, ct);
 
     /// <summary>Streams <paramref name="url"/> into <paramref name="path"/>, telling
-    /// <paramref name="onBytes"/> of each chunk; returns the lowercase hex SHA-256 of the bytes.</summary>
-    public static async Task<string> Download(string url, string path, Action<int> onBytes, CancellationToken ct = default)
+    /// <paramref name="onBytes"/> of each chunk; a result of another size or SHA-256 is deleted
+    /// and throws.</summary>
+    public static async Task Download(string url, string path, long size, string sha256, Action<int> onBytes, CancellationToken ct = default)
     {
         using var resp = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = File.Create(path);
-        var buf = new byte[1 << 16];
-        int n;
-        while ((n = await src.ReadAsync(buf, ct)) > 0)
+        long length = 0;
+        await using (var src = await resp.Content.ReadAsStreamAsync(ct))
+        await using (var dst = File.Create(path))
         {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct);
-            sha.AppendData(buf, 0, n);
-            onBytes(n);
+            var buf = new byte[1 << 16];
+            int n;
+            while ((n = await src.ReadAsync(buf, ct)) > 0)
+            {
+                await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                sha.AppendData(buf, 0, n);
+                length += n;
+                onBytes(n);
+            }
         }
-        return Convert.ToHexStringLower(sha.GetHashAndReset());
+        if (length != size || !Convert.ToHexStringLower(sha.GetHashAndReset()).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(path);
+            throw new InvalidDataException($"{url}: downloaded data does not match its size and SHA-256");
+        }
     }
 }

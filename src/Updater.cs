@@ -140,12 +140,7 @@ internal sealed class Updater
             var first = g.First();
             string target = Path.Combine(_dir, first.Path), part = target + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            string hash = await Http.Download(_base + "files/" + g.Key, part, n => { Interlocked.Add(ref done, n); Report(); }, token);
-            if (new FileInfo(part).Length != first.Size || hash != g.Key)
-            {
-                File.Delete(part);
-                throw new InvalidDataException($"{first.Path}: downloaded data does not match the manifest");
-            }
+            await Http.Download(_base + "files/" + g.Key, part, first.Size, g.Key, n => { Interlocked.Add(ref done, n); Report(); }, token);
             foreach (var f in g.Skip(1))
             {
                 string other = Path.Combine(_dir, f.Path);
