@@ -182,24 +182,27 @@ internal sealed class Ui
         // The folder name combines the version with the executable's write time, so a rebuilt
         // binary with an unchanged version still gets a fresh copy.
         string dir = Path.Combine(Settings.DataDir, "ui", App.Version + "-" + File.GetLastWriteTimeUtc(Environment.ProcessPath ?? "x").Ticks.ToString("x"));
-        // index.html is the marker of a finished extraction; a partial copy without it is redone.
+        // index.html is the marker of a finished extraction. Files are written to a side folder
+        // that takes the final name only when complete, so a cut-off copy is redone.
         if (!File.Exists(Path.Combine(dir, "index.html")))
         {
+            string part = dir + ".part";
             // Every older extraction is removed first; a folder in use causes the whole deletion
             // to be skipped quietly.
             try { foreach (var old in Directory.Exists(Path.Combine(Settings.DataDir, "ui")) ? Directory.GetDirectories(Path.Combine(Settings.DataDir, "ui")) : Array.Empty<string>()) Directory.Delete(old, true); } catch { }
             foreach (var r in res)
             {
                 // Strips the "ui/" prefix, e.g. "ui/img/icon256.png" becomes "img/icon256.png"
-                // under dir.
-                string path = Path.Combine(dir, r[3..].Replace('\\', '/'));
+                // under the side folder.
+                string path = Path.Combine(part, r[3..].Replace('\\', '/'));
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 using var s = asm.GetManifestResourceStream(r)!;
                 using var o = File.Create(path);
                 s.CopyTo(o);
             }
             using var ico = asm.GetManifestResourceStream("app.ico");
-            if (ico != null) using (var o = File.Create(Path.Combine(dir, "app.ico"))) ico.CopyTo(o);
+            if (ico != null) using (var o = File.Create(Path.Combine(part, "app.ico"))) ico.CopyTo(o);
+            Directory.Move(part, dir);
         }
         return Path.Combine(dir, "index.html");
     }
