@@ -231,7 +231,7 @@ internal sealed class Ui
             case "ready":
                 SendInit();
                 // Demo mode renders one state and touches no network.
-                if (_shot != null) break;   // demo mode: render one state, no network
+                if (_shot != null) break;
                 _ = Startup();
                 break;
             case "drag":
