@@ -160,13 +160,13 @@ internal sealed class Ui
             .SetTemporaryFilesPath(Path.Combine(Settings.DataDir, "webview"))
             .RegisterWindowCreatedHandler((_, _) => Native.RoundCorners(_win))
             .RegisterWebMessageReceivedHandler((_, msg) => OnMessage(msg));
-        string ico = Path.Combine(Path.GetDirectoryName(index)!, "img", "icon256.png");
+        string png = Path.Combine(Path.GetDirectoryName(index)!, "img", "icon256.png");
         if (OperatingSystem.IsWindows())
         {
-            string win32 = Path.Combine(Path.GetDirectoryName(index)!, "app.ico");
-            if (File.Exists(win32)) _win.SetIconFile(win32);
+            string ico = Path.Combine(Path.GetDirectoryName(index)!, "app.ico");
+            if (File.Exists(ico)) _win.SetIconFile(ico);
         }
-        else if (File.Exists(ico)) _win.SetIconFile(ico);
+        else if (File.Exists(png)) _win.SetIconFile(png);
         _win.Load(new Uri(url));
         _win.WaitForClose();
         // Closing the window cancels a running download so background work stops with the UI.
